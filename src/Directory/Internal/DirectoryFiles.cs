@@ -122,10 +122,10 @@ internal static class DirectoryFiles
             "recoveryRequired" => UpdateResultStatus.NeedsRecovery,
             _ => throw new InvalidDataException("Unknown installation result."),
         };
-        // Restored and NeedsRecovery map to Rollback, Completed maps to Completed, and Busy,
+        // Restored and NeedsRecovery map to Restoring, Completed maps to Completed, and Busy,
         // Failed and Unchanged map to Applying.
         UpdatePhase phase = status is UpdateResultStatus.Restored or UpdateResultStatus.NeedsRecovery
-            ? UpdatePhase.Rollback : status is UpdateResultStatus.Completed
+            ? UpdatePhase.Restoring : status is UpdateResultStatus.Completed
                 ? UpdatePhase.Completed : UpdatePhase.Applying;
         // The restart value is checked but left out of the result, so an unknown value still
         // rejects the record.
