@@ -3,7 +3,8 @@
  * and channel from a folder that holds release archives and a plain "releases" file with one
  * release per line, oldest first: "<version> <archive file name> [notes...]". Sizes and SHA-256
  * digests are computed from the archives. Endpoints, as JsonUpdateChecker asks them:
- *   GET /update?appId=&channel=&rid=           200 with the newest release, 204 when there is none
+ *   GET /update?appId=&channel=&rid=           200 with the newest release, 204 when there is none,
+ *                                              404 for another application or channel
  *   GET /update/history?appId=&channel=&rid=&offset=   pages of releases, newest first
  *   GET /files/<archive>                       the archives, with Range, If-Range and a strong ETag
  * Start: dotnet run --project stubs/UpdateServer -- <folder> [--urls http://127.0.0.1:5080]
@@ -50,7 +51,10 @@ public static class UpdateServer
             }).Reverse().ToArray();
         }
 
-        app.MapGet("/update", () => Releases() is [var latest, ..]
+        // Only the served application and channel have releases here; any other is not found.
+        app.MapGet("/update", (HttpRequest request) =>
+            request.Query["appId"] != appId || request.Query["channel"] != channel ? Results.NotFound()
+            : Releases() is [var latest, ..]
             ? Results.Json(new { version = latest.Version, url = "files/" + latest.File, sha256 = latest.Sha256,
                 size = latest.Size, notes = latest.Notes })
             : Results.NoContent());
