@@ -28,13 +28,16 @@ using var provider = services.BuildServiceProvider();
 var manager = provider.GetRequiredService<IUpdateManager>();
 var executor = provider.GetRequiredService<DirectoryUpdateExecutor>();
 var checker = provider.GetRequiredService<IUpdateChecker>();
-var version = Setting("DALVOTEC_VERSION") ?? manager.CurrentVersion;
+var pinned = Setting("DALVOTEC_VERSION");
+var version = pinned ?? manager.CurrentVersion;
+// Without a pinned version the manager checks with its own CurrentVersion.
+Task<UpdateCheckResult> CheckAsync() => pinned is null ? manager.CheckAsync() : checker.CheckAsync(pinned);
 
 switch (args.FirstOrDefault())
 {
     case "check":
     {
-        var result = await checker.CheckAsync(version);
+        var result = await CheckAsync();
         Console.WriteLine($"Current version: {version}");
         Console.WriteLine($"Status: {result.Status}");
         Console.WriteLine($"Latest: {result.Latest?.Version ?? "none"}");
@@ -64,7 +67,7 @@ switch (args.FirstOrDefault())
     }
     case "update":
     {
-        var update = (await checker.CheckAsync(version)).Update;
+        var update = (await CheckAsync()).Update;
         if (update is null)
         {
             Console.WriteLine("No update is offered.");

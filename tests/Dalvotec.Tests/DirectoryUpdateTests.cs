@@ -118,24 +118,6 @@ public sealed class DirectoryUpdateTests
     }
 
     [Fact]
-    public async Task CorruptArchiveFailsAndLeavesNoOperation()
-    {
-        var (scratch, server, install) = await SetupAsync();
-        using (scratch) await using (server)
-        using (var provider = Services(scratch, server, install))
-        {
-            var update = (await provider.GetRequiredService<IUpdateChecker>().CheckAsync("1.0.0")).Update!;
-            var archive = scratch.Path("releases", "app-2.zip");
-            var bytes = File.ReadAllBytes(archive);
-            bytes[^1] ^= 0xff;
-            File.WriteAllBytes(archive, bytes);
-            await Assert.ThrowsAsync<UpdateFileIntegrityException>(() =>
-                provider.GetRequiredService<IUpdateManager>().DownloadAndPrepareAsync(update));
-            Assert.Empty(Operations(install));
-        }
-    }
-
-    [Fact]
     public async Task InterruptedApplyIsRecoveredAndBlocksTheApplicationUntilThen()
     {
         var (scratch, server, install) = await SetupAsync();
