@@ -161,6 +161,28 @@ public sealed class DirectoryUpdateTests
     }
 
     [Fact]
+    public async Task EmbeddedWindowsHelperIsASignedX64Executable()
+    {
+        using var scratch = new Scratch();
+        var helper = scratch.Path("Dalvotec.Directory.Helper.exe");
+        foreach (var suffix in new[] { "", ".sig" })
+        {
+            using var resource = typeof(DirectoryHelper).Assembly.GetManifestResourceStream(
+                "Dalvotec.Windows.Dalvotec.Directory.Helper.exe" + suffix);
+            Assert.NotNull(resource);
+            using var file = File.Create(helper + suffix);
+            resource.CopyTo(file);
+        }
+        // "MZ", then at e_lfanew "PE\0\0" and the machine field, 0x8664 for x64.
+        var bytes = File.ReadAllBytes(helper);
+        var pe = BitConverter.ToInt32(bytes, 0x3c);
+        Assert.Equal("MZ", System.Text.Encoding.ASCII.GetString(bytes, 0, 2));
+        Assert.Equal("PE\0\0", System.Text.Encoding.ASCII.GetString(bytes, pe, 4));
+        Assert.Equal(0x8664, BitConverter.ToUInt16(bytes, pe + 4));
+        await DirectoryHelper.VerifyAsync(helper, null, CancellationToken.None);
+    }
+
+    [Fact]
     public async Task ExecutorRefusesBadOptions()
     {
         var (scratch, server, install) = await SetupAsync();
