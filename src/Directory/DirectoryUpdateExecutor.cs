@@ -98,9 +98,9 @@ namespace Dalvotec.Directory
                     "a macOS app bundle.", nameof(options));
             DirectoryRestart? restart = null;
             // An explicit entry point wins; otherwise one is inferred from the current process
-            // path, and null means no restart is planned.
+            // path, which is resolved, against the canonical target; null means no restart.
             var entry = options.RestartEntryPoint ??
-                InferRestartEntryPoint(targetValue);
+                InferRestartEntryPoint(target);
             if (entry is not null)
             {
                 // Unlike preserve paths, trailing slashes are not trimmed here, so "bin/" fails

@@ -515,6 +515,8 @@ internal sealed class DownloadCache
             }
             catch (DirectoryLockBusyException)
             {
+                // A busy entry stays in the cache, so its recorded size stays counted.
+                bytes += candidate.Bytes ?? 0;
                 busy++;
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
