@@ -6,6 +6,8 @@
  * earlier are kept, and calling AddDalvotec again adds nothing new.
  */
 using Dalvotec.Directory;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Dalvotec;
 
@@ -24,8 +26,8 @@ public static class DalvotecServiceCollectionExtensions
     /// <param name="updateUrl">HTTPS metadata endpoint.</param>
     /// <param name="options">Optional runtime options. Defaults are used when omitted.</param>
     /// <returns><paramref name="services"/> for chaining.</returns>
-    public static Microsoft.Extensions.DependencyInjection.IServiceCollection AddDalvotec(
-        this Microsoft.Extensions.DependencyInjection.IServiceCollection services,
+    public static IServiceCollection AddDalvotec(
+        this IServiceCollection services,
         Uri updateUrl,
         UpdateOptions? options = null)
     {
@@ -37,52 +39,41 @@ public static class DalvotecServiceCollectionExtensions
     /// <summary>Adds default directory-package services with an explicit metadata endpoint.</summary>
     /// <param name="services">Target service collection.</param>
     /// <param name="options">Optional runtime options.</param>
-    public static Microsoft.Extensions.DependencyInjection.IServiceCollection AddDalvotec(
-        this Microsoft.Extensions.DependencyInjection.IServiceCollection services,
+    public static IServiceCollection AddDalvotec(
+        this IServiceCollection services,
         UpdateOptions? options = null) => Register(services, options ?? new UpdateOptions(), null);
 
-    private static Microsoft.Extensions.DependencyInjection.IServiceCollection Register(
-        Microsoft.Extensions.DependencyInjection.IServiceCollection services, UpdateOptions options, Uri? updateUrl)
+    private static IServiceCollection Register(
+        IServiceCollection services, UpdateOptions options, Uri? updateUrl)
     {
         // Both overloads reach this null check, so a null collection fails here rather than in the
         // public methods.
         ArgumentNullException.ThrowIfNull(services);
-        Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions
-            .TryAddSingleton(services, options.Snapshot());
+        services.TryAddSingleton(options.Snapshot());
         // updateUrl is null when the overload without a URL was used, and it is passed to
         // FromOptions as is.
-        Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions
-            .TryAddSingleton<IUpdateChecker>(services, provider => JsonUpdateChecker.FromOptions(
-                Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
-                    .GetRequiredService<UpdateOptions>(provider), updateUrl));
+        services.TryAddSingleton<IUpdateChecker>(provider => JsonUpdateChecker.FromOptions(
+            provider.GetRequiredService<UpdateOptions>(), updateUrl));
         // No HttpClient is passed, so each downloader creates and owns one, which is released when
         // the container disposes the singleton.
-        Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions
-            .TryAddSingleton<IUpdateFileProvider>(services, provider =>
-            {
-                var snapshot = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
-                    .GetRequiredService<UpdateOptions>(provider);
-                return new UpdateFileDownloader(directory: snapshot.DownloadDirectory,
-                    maxBytes: snapshot.MaxDownloadBytes, maxCacheBytes: snapshot.MaxCacheBytes,
-                    cacheRetention: snapshot.CacheRetention);
-            });
-        Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions
-            .TryAddSingleton<IUpdateFileVerifier, Sha256Verifier>(services);
+        services.TryAddSingleton<IUpdateFileProvider>(provider =>
+        {
+            var snapshot = provider.GetRequiredService<UpdateOptions>();
+            return new UpdateFileDownloader(directory: snapshot.DownloadDirectory,
+                maxBytes: snapshot.MaxDownloadBytes, maxCacheBytes: snapshot.MaxCacheBytes,
+                cacheRetention: snapshot.CacheRetention);
+        });
+        services.TryAddSingleton<IUpdateFileVerifier, Sha256Verifier>();
         // Registered under its concrete type so that the IUpdateExecutor registration below can
         // reuse the same instance.
-        Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions
-            .TryAddSingleton(services, provider => new DirectoryUpdateExecutor(
-                Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
-                    .GetRequiredService<UpdateOptions>(provider)));
+        services.TryAddSingleton(provider => new DirectoryUpdateExecutor(
+            provider.GetRequiredService<UpdateOptions>()));
         // Forwards to the DirectoryUpdateExecutor singleton, so both service types resolve to one
         // object.
-        Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions
-            .TryAddSingleton<IUpdateExecutor>(services, provider =>
-                Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
-                    .GetRequiredService<DirectoryUpdateExecutor>(provider));
+        services.TryAddSingleton<IUpdateExecutor>(provider =>
+            provider.GetRequiredService<DirectoryUpdateExecutor>());
         // The container builds UpdateManager from the services registered above.
-        Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions
-            .TryAddSingleton<IUpdateManager, UpdateManager>(services);
+        services.TryAddSingleton<IUpdateManager, UpdateManager>();
         return services;
     }
 }
