@@ -222,9 +222,10 @@ namespace Dalvotec.Directory
                     sha = Convert.ToHexString(await System.Security.Cryptography
                         .SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
                 }
-                // Schema version 2 matches the only version ReadJournal accepts; a 1.2-second
+                // The protocol schema version is the only one ReadJournal accepts; a 1.2-second
                 // timeout becomes 2 seconds.
-                var plan = new DirectoryPlan(2, id, Options.TargetDirectory,
+                var plan = new DirectoryPlan(DirectoryProtocol.SchemaVersion, id,
+                    Options.TargetDirectory,
                     verifiedFile.Candidate.Version, new(payload, bytes, sha,
                         ReadArchiveFormat(payload), Options.MaxExpandedBytes,
                         Options.MaxArchiveEntries),
@@ -456,7 +457,8 @@ namespace Dalvotec.Directory
             catch (DirectoryNotFoundException) { return null; }
             // A journal with another schema version, or for a different installation directory
             // after normalization, throws rather than being ignored.
-            if (journal.SchemaVersion != 2 || !string.Equals(Path.TrimEndingDirectorySeparator(
+            if (journal.SchemaVersion != DirectoryProtocol.SchemaVersion ||
+                !string.Equals(Path.TrimEndingDirectorySeparator(
                     Path.GetFullPath(journal.Plan.InstallDirectory)), Options.TargetDirectory,
                     DirectoryFiles.Comparison))
                 throw new InvalidDataException("The pending journal does not belong " +

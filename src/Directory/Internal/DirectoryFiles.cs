@@ -107,7 +107,7 @@ internal static class DirectoryFiles
     {
         // Only schema 2 is accepted, and its operation id must equal the work folder's last
         // segment.
-        if (outcome.SchemaVersion != 2 ||
+        if (outcome.SchemaVersion != DirectoryProtocol.SchemaVersion ||
             outcome.OperationId != Path.GetFileName(work)) throw new InvalidDataException(
                 "Update result does not belong to this operation.");
         // The guarded "unchanged" arm has to come before the plain one, so an unchanged result
