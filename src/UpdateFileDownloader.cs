@@ -35,8 +35,8 @@ public sealed class UpdateFileDownloader : IUpdateFileProvider, IDisposable
     public UpdateFileDownloader(
         HttpClient? httpClient = null,
         string? directory = null,
-        long maxBytes = 4L * 1024 * 1024 * 1024,
-        long maxCacheBytes = 4L * 1024 * 1024 * 1024,
+        long maxBytes = DefaultMaxBytes,
+        long maxCacheBytes = DefaultMaxBytes,
         TimeSpan? cacheRetention = null)
     {
         if (directory is not null) ArgumentException.ThrowIfNullOrWhiteSpace(directory);
@@ -45,7 +45,7 @@ public sealed class UpdateFileDownloader : IUpdateFileProvider, IDisposable
         if (maxBytes <= 0) throw new ArgumentOutOfRangeException(nameof(maxBytes));
         // Null leaves the directory unset; a relative path is resolved once, here, against the
         // current directory.
-        _directory = directory is null ? null : System.IO.Path.GetFullPath(directory);
+        _directory = directory is null ? null : Path.GetFullPath(directory);
         _maxBytes = maxBytes;
         // Retention defaults to seven days when cacheRetention is null.
         _cache = new(directory, maxCacheBytes, cacheRetention ?? TimeSpan.FromDays(7));
@@ -218,10 +218,10 @@ public sealed class UpdateFileDownloader : IUpdateFileProvider, IDisposable
             var total = artifact.Length ?? reportedLength;
             var eTag = response.Headers.ETag;
             // Only strong ETags are kept, because Request sends If-Range only for strong tags.
-            string? specificTag = eTag is { IsWeak: false } ? eTag.ToString() : null;
+            string? strongTag = eTag is { IsWeak: false } ? eTag.ToString() : null;
             // This record is saved before any bytes are written and does not set Complete, so a
             // crash mid-copy leaves a record the next attempt can resume from.
-            var progressRecord = new CacheRecord { Source = source, EntityTag = specificTag, Length = total };
+            var progressRecord = new CacheRecord { Source = source, EntityTag = strongTag, Length = total };
             await using var output = new FileStream(entry.Payload, FileMode.OpenOrCreate,
                 FileAccess.Write, FileShare.Read, 65536, FileOptions.Asynchronous | FileOptions.SequentialScan);
             // Truncating to the offset drops any bytes past the validated prefix, or the whole

@@ -66,7 +66,7 @@ internal sealed class DownloadCache
 
     private static string DefaultDirectory()
     {
-        var installation = Dalvotec.Directory.Internal.DirectoryFiles.Canonical(AppContext.BaseDirectory);
+        var installation = DirectoryFiles.Canonical(AppContext.BaseDirectory);
         if (OperatingSystem.IsWindows())
         {
             // Uppercasing on Windows makes case variants of the same installation path hash to the
