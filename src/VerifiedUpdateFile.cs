@@ -31,7 +31,7 @@ public sealed class VerifiedUpdateFile
     /// <summary>Gets the prepared local file.</summary>
     public UpdateFile File { get; }
 
-    /// <summary>Gets the expected lower-case SHA-256 digest when configured.</summary>
+    /// <summary>Gets the expected uppercase SHA-256 digest when configured.</summary>
     public string? Sha256 { get; }
 
     /// <summary>Gets the prepared file length in bytes.</summary>
