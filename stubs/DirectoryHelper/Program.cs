@@ -44,7 +44,7 @@ DirectoryPlan Parse(byte[] json)
 {
     var plan = JsonSerializer.Deserialize(json, DirectoryJsonContext.Default.DirectoryPlan)
         ?? throw new InvalidDataException("The plan is empty.");
-    if (plan.SchemaVersion != 2 || plan.OperationId != Path.GetFileName(operation))
+    if (plan.SchemaVersion != DirectoryProtocol.SchemaVersion || plan.OperationId != Path.GetFileName(operation))
         throw new InvalidDataException("The plan does not belong to this operation.");
     return plan;
 }
@@ -261,7 +261,7 @@ string Restart(DirectoryPlan plan)
 
 int Finish(DirectoryPlan plan, string planSha, string installation, string restart, string? error)
 {
-    var outcome = new DirectoryOutcome(2, plan.OperationId, planSha, plan.TargetVersion, installation, restart, error!, []);
+    var outcome = new DirectoryOutcome(DirectoryProtocol.SchemaVersion, plan.OperationId, planSha, plan.TargetVersion, installation, restart, error!, []);
     File.WriteAllBytes("result.tmp", JsonSerializer.SerializeToUtf8Bytes(outcome, DirectoryJsonContext.Default.DirectoryOutcome));
     File.Move("result.tmp", "result.json", true);
     log.WriteLine($"{installation}, restart {restart}{(error is null ? "" : ": " + error)}");
@@ -272,7 +272,7 @@ void Journal(string planSha, string phase, DirectoryPlan plan)
 {
     var temporary = journalPath + ".tmp";
     File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(
-        new DirectoryJournal(2, planSha, phase, plan), DirectoryJsonContext.Default.DirectoryJournal));
+        new DirectoryJournal(DirectoryProtocol.SchemaVersion, planSha, phase, plan), DirectoryJsonContext.Default.DirectoryJournal));
     File.Move(temporary, journalPath, true);
 }
 
